@@ -72,7 +72,7 @@ namespace Renvitec.Client
 
             var pagination = new Pagination();
 
-            if (limit < pagination.limit)
+            if (limit > 0 && limit < pagination.limit)
             {
                 pagination.limit = limit;
             }
@@ -91,7 +91,7 @@ namespace Renvitec.Client
 
             if (result.pages > 1)
             {
-                while (pagination.page <= result.pages)
+                while (pagination.page < result.pages)
                 {
                     if (limit > 0 && items.Count >= limit)
                     {
@@ -131,7 +131,7 @@ namespace Renvitec.Client
 
             if (result.pages > 1)
             {
-                while (pagination.page <= result.pages)
+                while (pagination.page < result.pages)
                 {
                     pagination.page++;
 
@@ -236,7 +236,7 @@ namespace Renvitec.Client
 
             if (result.pages > 1)
             {
-                while (pagination.page <= result.pages)
+                while (pagination.page < result.pages)
                 {
                     pagination.page++;
 
@@ -260,7 +260,7 @@ namespace Renvitec.Client
 
             if (result.pages > 1)
             {
-                while (pagination.page <= result.pages)
+                while (pagination.page < result.pages)
                 {
                     pagination.page++;
 
@@ -284,7 +284,7 @@ namespace Renvitec.Client
 
             if (result.pages > 1)
             {
-                while (pagination.page <= result.pages)
+                while (pagination.page < result.pages)
                 {
                     pagination.page++;
 
