@@ -158,6 +158,16 @@ namespace Renvitec.Tests
             Assert.Equal(new[] { "MUGS", "CLOTHES" }, client.GetCategories().Select(taxon => taxon.code));
             Assert.Equal(new[] { "BANK_TRANSFER", "CASH_ON_DELIVERY" }, client.GetPaymentMethods().Select(method => method.code));
             Assert.Equal(new[] { 0.23m, 0.08m }, client.GetTaxRates().Select(rate => rate.amount));
+
+            foreach (string list in new[] { "taxons", "payment-methods", "tax-rates" })
+            {
+                data[list] = new JArray(Enumerable.Range(1, 60).Select(id => new JObject { ["id"] = id, ["code"] = "C" + id }));
+            }
+            client = Open();
+
+            Assert.Equal(Enumerable.Range(1, 60), client.GetCategories().Select(taxon => taxon.id));
+            Assert.Equal(Enumerable.Range(1, 60), client.GetPaymentMethods().Select(method => method.id));
+            Assert.Equal(Enumerable.Range(1, 60), client.GetTaxRates().Select(rate => rate.id));
         }
     }
 }

@@ -146,12 +146,12 @@ namespace Renvitec.Client
         public GetProductResult GetProduct(string code)
         {
             // Encoding keeps reserved characters in a symbol from splitting the path.
-            return this.Request<GetProductResult>(string.Format(Endpoints.GetProduct, HttpUtility.UrlEncode(code)));
+            return this.Request<GetProductResult>(string.Format(Endpoints.GetProduct, Uri.EscapeDataString(code)));
         }
 
         public GetProductVariantResult GetVariant(string product_code, string variant_code)
         {
-            return this.Request<GetProductVariantResult>(string.Format(Endpoints.GetVariant, HttpUtility.UrlEncode(product_code), HttpUtility.UrlEncode(variant_code)));
+            return this.Request<GetProductVariantResult>(string.Format(Endpoints.GetVariant, Uri.EscapeDataString(product_code), Uri.EscapeDataString(variant_code)));
         }
 
         /// <summary>
@@ -174,7 +174,7 @@ namespace Renvitec.Client
             {
                 try
                 {
-                    Request(string.Format(Endpoints.UpdateVariant, HttpUtility.UrlEncode(code), HttpUtility.UrlEncode(code)), Method.PATCH, variant_data);
+                    Request(string.Format(Endpoints.UpdateVariant, Uri.EscapeDataString(code), Uri.EscapeDataString(code)), Method.PATCH, variant_data);
                 }
                 catch (HttpClientException exception_pv)
                 {
@@ -186,7 +186,7 @@ namespace Renvitec.Client
             {
                 try
                 {
-                    Request(string.Format(Endpoints.UpdateProduct, HttpUtility.UrlEncode(code)), Method.PATCH, product_data);
+                    Request(string.Format(Endpoints.UpdateProduct, Uri.EscapeDataString(code)), Method.PATCH, product_data);
                 }
                 catch (HttpClientException exception_pp)
                 {
@@ -220,7 +220,7 @@ namespace Renvitec.Client
         public int CreateProduct(string code, ExpandoObject product_data, ExpandoObject variant_data)
         {
             GetProductResult productResult = this.Request<GetProductResult>(Endpoints.CreateProduct, Method.POST, product_data);
-            Request(string.Format(Endpoints.CreateVariant, HttpUtility.UrlEncode(code)), Method.POST, variant_data);
+            Request(string.Format(Endpoints.CreateVariant, Uri.EscapeDataString(code)), Method.POST, variant_data);
             return productResult.id;
         }
 

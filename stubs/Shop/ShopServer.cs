@@ -11,7 +11,6 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
-using System.Web;
 
 namespace Shop
 {
@@ -82,8 +81,8 @@ namespace Shop
         private JToken Answer(HttpListenerRequest request, ref int status)
         {
             string route = request.RawUrl.Split('?')[0].Substring(basePath.Length).TrimEnd('/');
-            // The client URL-encodes codes, so "+" stands for a space.
-            string[] path = route.Split('/').Select(HttpUtility.UrlDecode).ToArray();
+            // Each segment is percent-decoded as a path is: "+" stays a plus sign.
+            string[] path = route.Split('/').Select(Uri.UnescapeDataString).ToArray();
             string text = new StreamReader(request.InputStream).ReadToEnd();
             JObject body = text.Length > 0 ? JObject.Parse(text) : new JObject();
 
