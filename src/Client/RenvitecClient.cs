@@ -20,8 +20,8 @@ namespace Renvitec.Client
         public Context context { get; private set; }
 
         /// <summary>
-        /// _client is assigned before Autohrize runs, so the getter's own use of client inside
-        /// Autohrize finds it set and does not recurse. Sign-in happens once per instance, on first
+        /// _client is assigned before Authorize runs, so the getter's own use of client inside
+        /// Authorize finds it set and does not recurse. Sign-in happens once per instance, on first
         /// use.
         /// </summary>
         private RestClient client
@@ -31,7 +31,7 @@ namespace Renvitec.Client
                 if (_client == null)
                 {
                     this._client = new RestClient(context.service_url);
-                    Autohrize();
+                    Authorize();
                 }
 
                 return _client;
@@ -43,7 +43,7 @@ namespace Renvitec.Client
             this.context = context;
         }
 
-        private void Autohrize()
+        private void Authorize()
         {
             var request = new RestRequest(Endpoints.GetAccessToken, Method.POST);
             request.AddJsonBody(new GetAccessTokenRequest(context));
