@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Dynamic;
 using System.Linq;
 using System.Net;
-using System.Web;
 
 namespace Renvitec.Client
 {
@@ -386,8 +385,7 @@ namespace Renvitec.Client
 
             try
             {
-                T result = JsonConvert.DeserializeObject<T>(reply.Content);
-                return result;
+                return JsonConvert.DeserializeObject<T>(reply.Content);
             }
             catch (Exception ex)
             {

@@ -10,12 +10,9 @@ namespace Renvitec.Config
         /// </summary>
         public static DialogResult MessageBox(Form owner, string text, string caption = null, MessageBoxIcon icon = MessageBoxIcon.Information, MessageBoxButtons buttons = MessageBoxButtons.OK)
         {
-            var result = DialogResult.None;
             if (caption == null) caption = owner.Text;
 
-            result = System.Windows.Forms.MessageBox.Show(owner, text, caption, buttons, icon);
-
-            return result;
+            return System.Windows.Forms.MessageBox.Show(owner, text, caption, buttons, icon);
         }
 
         /// <summary>
@@ -23,13 +20,9 @@ namespace Renvitec.Config
         /// </summary>
         public static DialogResult ErrorBox(Form owner, System.Exception e)
         {
-            var result = DialogResult.OK;
-
-            result = MessageBox(owner, e.Message
+            return MessageBox(owner, e.Message
                 , "Błąd"
                 , MessageBoxIcon.Hand);
-
-            return result;
         }
     }
 }
