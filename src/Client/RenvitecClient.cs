@@ -173,7 +173,7 @@ namespace Renvitec.Client
             {
                 try
                 {
-                    Request(string.Format(Endpoints.UpdateVariant, Uri.EscapeDataString(code), Uri.EscapeDataString(code)), Method.PATCH, variant_data);
+                    Request(string.Format(Endpoints.UpdateVariant, Uri.EscapeDataString(code)), Method.PATCH, variant_data);
                 }
                 catch (HttpClientException exception_pv)
                 {
