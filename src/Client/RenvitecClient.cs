@@ -175,9 +175,9 @@ namespace Renvitec.Client
                 {
                     Request(string.Format(Endpoints.UpdateVariant, Uri.EscapeDataString(code)), Method.PATCH, variant_data);
                 }
-                catch (HttpClientException exception_pv)
+                catch (HttpClientException exception)
                 {
-                    exception_variant = exception_pv;
+                    exception_variant = exception;
                 }
             }
 
@@ -187,9 +187,9 @@ namespace Renvitec.Client
                 {
                     Request(string.Format(Endpoints.UpdateProduct, Uri.EscapeDataString(code)), Method.PATCH, product_data);
                 }
-                catch (HttpClientException exception_pp)
+                catch (HttpClientException exception)
                 {
-                    exception_product = exception_pp;
+                    exception_product = exception;
                 }
             }
 
